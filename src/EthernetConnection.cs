@@ -121,13 +121,16 @@ namespace RALMEDEX.DASLib.Connection
                             sock.Shutdown(SocketShutdown.Both);
                             Thread.Sleep(100);
                             sock.Disconnect(false);
-                            sock.Close();
                         }
-                        sock = null;
                     }
                     catch
                     {
 
+                    }
+                    finally
+                    {
+                        sock?.Close();
+                        sock = null;
                     }
                 }
             }
@@ -227,12 +230,9 @@ namespace RALMEDEX.DASLib.Connection
                 throw new Exception(DASResource.Strings.EthernetConnection_EndConnect_Err1);
             }
             
-            // The endpoints are logged before EndConnect, so a failed connect can throw from this
-            // line before EndConnect surfaces the real error.
-            RALMEDEX.Utilities.Logging.APILogger.Log("Successfully connected local: " + sock.LocalEndPoint.ToString() + " remote: " + sock.RemoteEndPoint.ToString());
-            // The flag is set before EndConnect, so it stays true if EndConnect throws.
-            connected = true;
             sock.EndConnect(ar);
+            RALMEDEX.Utilities.Logging.APILogger.Log("Successfully connected local: " + sock.LocalEndPoint.ToString() + " remote: " + sock.RemoteEndPoint.ToString());
+            connected = true;
         }
 
         /// <summary>
@@ -266,6 +266,7 @@ namespace RALMEDEX.DASLib.Connection
                 throw new Exception(DASResource.Strings.EthernetConnection_EndDisconnect_Err1);
             }
             sock.EndDisconnect(asyncResult);
+            OnDisconnected?.Invoke(this, EventArgs.Empty);
         }
 
         /// <summary>
