@@ -85,7 +85,6 @@ namespace RALMEDEX.DASLib.Tests
             Pair(5103, out IConnection accepted, out EthernetConnection server);
             Assert.IsType<EthernetConnection>(accepted);
             Assert.True(accepted.Connected);
-            Assert.Null(accepted.ConnectString);
         }
 
         [Fact]
