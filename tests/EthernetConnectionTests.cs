@@ -27,9 +27,9 @@ namespace RALMEDEX.DASLib.Tests
         /// <summary>
         /// Pair connects a client to a listener on this host's name and returns both ends.
         /// </summary>
-        private static EthernetConnection Pair(int port, out IConnection accepted, out EthernetConnection server)
+        private static EthernetConnection Pair(int port, out IConnection accepted)
         {
-            server = Listener(port);
+            EthernetConnection server = Listener(port);
             IAsyncResult accepting = server.BeginAccept(null, null);
             EthernetConnection client = new EthernetConnection();
             client.Create(Dns.GetHostName() + ":" + port);
@@ -57,7 +57,7 @@ namespace RALMEDEX.DASLib.Tests
         {
             StringWriter log = new StringWriter();
             Trace.Listeners.Add(new TextWriterTraceListener(log));
-            EthernetConnection client = Pair(5101, out IConnection accepted, out EthernetConnection server);
+            EthernetConnection client = Pair(5101, out IConnection accepted);
             Trace.Listeners.RemoveAt(Trace.Listeners.Count - 1);
 
             Assert.True(client.Connected);
@@ -82,7 +82,7 @@ namespace RALMEDEX.DASLib.Tests
         [Fact]
         public void Accept_ReturnsConnectedConnection()
         {
-            Pair(5103, out IConnection accepted, out EthernetConnection server);
+            Pair(5103, out IConnection accepted);
             Assert.IsType<EthernetConnection>(accepted);
             Assert.True(accepted.Connected);
         }
@@ -90,7 +90,7 @@ namespace RALMEDEX.DASLib.Tests
         [Fact]
         public void SendAndReceive_BothWaysWithFlags()
         {
-            EthernetConnection client = Pair(5104, out IConnection accepted, out EthernetConnection server);
+            EthernetConnection client = Pair(5104, out IConnection accepted);
             Send(client, "ping");
             ((EthernetConnection)accepted).Flags = SocketFlags.Peek;
             Assert.Equal("ping", Receive(accepted));
@@ -104,7 +104,7 @@ namespace RALMEDEX.DASLib.Tests
         [Fact]
         public void Disconnect_RaisesOnDisconnectedAndClosesThePeer()
         {
-            EthernetConnection client = Pair(5105, out IConnection accepted, out EthernetConnection server);
+            EthernetConnection client = Pair(5105, out IConnection accepted);
             int calls = 0;
             client.OnDisconnected += (sender, e) =>
             {
@@ -120,7 +120,7 @@ namespace RALMEDEX.DASLib.Tests
         [Fact]
         public void Dispose_ClosesThePeerAndFreesAListeningPort()
         {
-            EthernetConnection client = Pair(5106, out IConnection accepted, out EthernetConnection server);
+            EthernetConnection client = Pair(5106, out IConnection accepted);
             client.Dispose();
             Assert.False(client.Connected);
             Assert.Equal("", Receive(accepted));
@@ -172,7 +172,7 @@ namespace RALMEDEX.DASLib.Tests
         [Fact]
         public void SendAndReceive_RequireACallbackAndAFailedSendDropsTheSocket()
         {
-            EthernetConnection client = Pair(5109, out IConnection accepted, out EthernetConnection server);
+            EthernetConnection client = Pair(5109, out IConnection accepted);
             byte[] b = new byte[1];
             Assert.Equal(Strings.EthernetConnection_BeginSend_Err2, Assert.Throws<Exception>(() => client.BeginSend(b, 0, 1, null, null)).Message);
             Assert.Equal(Strings.EthernetConnection_BeginReceive_Err2, Assert.Throws<Exception>(() => client.BeginReceive(b, 0, 1, null, null)).Message);
