@@ -145,6 +145,7 @@ namespace RALMEDEX.DASLib.Connection
         {
             // Each call replaces the socket, so Create must run before any Begin*, Bind or Listen
             // call, which all throw while sock is null.
+            sock?.Close();
             sock = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.IP);
 
             /*
@@ -312,8 +313,8 @@ namespace RALMEDEX.DASLib.Connection
             }
             IPAddress[] addresses = Dns.GetHostEntry(Dns.GetHostName()).AddressList;
             // Prefers the first IPv4 address of this host, because the socket is created as
-            // InterNetwork; it falls back to the first address of any family if none is IPv4.
-            IPAddress local = Array.Find(addresses, x => x.AddressFamily == AddressFamily.InterNetwork) ?? addresses[0];
+            // InterNetwork; it falls back to every IPv4 interface if the host has none.
+            IPAddress local = Array.Find(addresses, x => x.AddressFamily == AddressFamily.InterNetwork) ?? IPAddress.Any;
             IPEndPoint addr = new IPEndPoint(local, port);
             sock.Bind(addr);
         }
@@ -376,8 +377,9 @@ namespace RALMEDEX.DASLib.Connection
             }
             catch (Exception e)
             {
-                // After a failed send the socket reference is dropped without being closed, so
-                // every later call on this object throws or returns 0 until Create runs again.
+                // After a failed send the socket is closed and dropped, so every later call on this
+                // object throws or returns 0 until Create runs again.
+                sock?.Close();
                 sock = null;
                 // Rethrowing with "throw e" resets the stack trace to this point.
                 throw e;
