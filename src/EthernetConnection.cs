@@ -152,7 +152,7 @@ namespace RALMEDEX.DASLib.Connection
              The following will try to detect dead connections and clean them up.
              */
 
-            sock.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.Debug, true);
+            sock.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.NoDelay, true);
 
             sock.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.KeepAlive, true);
 
