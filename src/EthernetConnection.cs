@@ -2,7 +2,6 @@ using RALMEDEX.DASLib.Source;
 using System;
 using System.Net;
 using System.Net.Sockets;
-using System.Runtime.InteropServices;
 using System.Threading;
 
 namespace RALMEDEX.DASLib.Connection
@@ -156,10 +155,9 @@ namespace RALMEDEX.DASLib.Connection
 
             sock.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.KeepAlive, true);
 
-            uint dummy = 0;
             // The keep-alive block is three consecutive 4-byte uints (on flag, idle time, retry
             // interval), 12 bytes in total, in the layout IOControlCode.KeepAliveValues expects.
-            byte[] inOptionValues = new byte[Marshal.SizeOf(dummy) * 3];// uint, timeout, interval 
+            byte[] inOptionValues = new byte[sizeof(uint) * 3];// uint, timeout, interval 
             bool on = true;
             // With 2000 ms idle and 1000 ms between unanswered probes, a dead peer is noticed
             // within a few seconds rather than the system default of hours.
@@ -167,8 +165,8 @@ namespace RALMEDEX.DASLib.Connection
             uint keepAliveInterval = 1000; //if no response to keep alive, try again after interval miliseonds
             // Offsets are 0, 4 and 8; the flag is written as 1 or 0, not as a bool byte.
             BitConverter.GetBytes((uint)(on ? 1 : 0)).CopyTo(inOptionValues, 0);
-            BitConverter.GetBytes(keepAliveTimeout).CopyTo(inOptionValues, Marshal.SizeOf(dummy));
-            BitConverter.GetBytes(keepAliveInterval).CopyTo(inOptionValues, Marshal.SizeOf(dummy) * 2);
+            BitConverter.GetBytes(keepAliveTimeout).CopyTo(inOptionValues, sizeof(uint));
+            BitConverter.GetBytes(keepAliveInterval).CopyTo(inOptionValues, sizeof(uint) * 2);
             // Applies the per-socket keep-alive timing; without it the KeepAlive option above uses
             // the system-wide defaults.
             sock.IOControl(IOControlCode.KeepAliveValues, inOptionValues, null);
